@@ -11,7 +11,7 @@ namespace KVMClient
     /// </summary>
     public static class HotKeysHelper
     {
-        private static Key[] allowedKeys;
+        private static Key[] allowedKeys = { Key.LeftControl, Key.RightControl, Key.LeftShift, Key.RightShift, Key.LeftAlt, Key.RightAlt };
 
         /// <summary>
         /// Returns three things: overall validity, the keys whose combination is invalid, and the
@@ -113,8 +113,6 @@ namespace KVMClient
             //Need to make sure only allowed characters are in key combination
             foreach (Key key in keyCombination.DeadKeys)
             {
-                // allowedKeys is never assigned in the code shown, so this check depends on it
-                // being set elsewhere before any dead key is checked.
                 if (!Array.Exists(allowedKeys, k => k == key))
                 {
                     return false;

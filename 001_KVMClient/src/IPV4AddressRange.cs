@@ -187,7 +187,7 @@ namespace KVMClient
 							IPV4Address.TryParse(split[1], out lastAddress) &&
 							int.TryParse(split[2], out maskBitCount))
 						{
-							int hostMask = IPV4Address.CreateHostMask(maskBitCount);
+							int hostMask = IPV4Address.CreateHostMask(32 - maskBitCount);
 							range = new IPV4AddressRange(firstAddress, lastAddress, hostMask);
 							return true;
 						}

@@ -125,7 +125,7 @@ namespace KVMClient
 		/// <remarks>IMPORTANT: The callSite arg is automatically populated by the .NET runtime, so should NOT be specified by the caller.</remarks>
 		public override void Warn(object message, [CallerMemberName] string callSite = "")
 		{
-			if (LoggerManager.LogLevel < LogLevel.Warn)
+			if (LoggerManager.LogLevel < LogLevel.Warning)
 				return;
 
 			Log(WarnPrefix + LoggerManager.Separator + declaringTypeName + LoggerManager.Separator + callSite + LoggerManager.Separator + message);
@@ -140,7 +140,7 @@ namespace KVMClient
 		/// <remarks>IMPORTANT: The callSite arg is automatically populated by the .NET runtime, so should NOT be specified by the caller.</remarks>
 		public override void Warn(object message, Exception ex, [CallerMemberName] string callSite = "")
 		{
-			if (LoggerManager.LogLevel < LogLevel.Warn)
+			if (LoggerManager.LogLevel < LogLevel.Warning)
 				return;
 
 			Log(WarnPrefix + LoggerManager.Separator + declaringTypeName + LoggerManager.Separator + callSite + LoggerManager.Separator + message, ex);
@@ -153,7 +153,7 @@ namespace KVMClient
 		/// <param name="args">An arbitrary array of arguments</param>
 		public override void WarnFormat(string format, params object[] args)
 		{
-			if (LoggerManager.LogLevel < LogLevel.Warn)
+			if (LoggerManager.LogLevel < LogLevel.Warning)
 				return;
 
 			// This variant leaves out the declaring type name, unlike DebugFormat and InfoFormat.
@@ -258,7 +258,7 @@ namespace KVMClient
 			if (message == null)
 				return;
 
-			message.ToString();
+			System.Diagnostics.Trace.WriteLine(message.ToString());
 		}
 
 		private void Log(object message, Exception ex)
@@ -268,10 +268,12 @@ namespace KVMClient
 			var msg = message != null ? message.ToString() : string.Empty;
 			if (ex != null)
 				msg += Environment.NewLine + " exception: " + ex.Message;
+			System.Diagnostics.Trace.WriteLine(msg);
 		}
 
 		private void LogFormat(string format, params object[] args)
 		{
+			System.Diagnostics.Trace.WriteLine(string.Format(format, args));
 		}
 	}
 }

@@ -674,7 +674,7 @@ namespace KVMClient
 			// could dequeue from a disposed queue.
 			this.monitoringQueueThread.Join();
 
-			this.monitoringProgressQueue?.Dispose();
+			this.monitoringProgressQueue?.CompleteAdding();
 			this.monitoringProgressQueue = null;
 
 			this.monitoringCancelSource?.Dispose();

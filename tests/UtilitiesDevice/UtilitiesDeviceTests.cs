@@ -43,14 +43,6 @@ namespace Tests.UtilitiesDevice
 
     public class UtilitiesDeviceTests
     {
-        private static void Run(string command)
-        {
-            using (Process process = Process.Start(new ProcessStartInfo("sh", "-c \"" + command + "\"") { UseShellExecute = false }))
-            {
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
-            }
-        }
 
         [Fact]
         public void ReadOnlySettingsReadsTypedValuesWithDefaults()
@@ -167,14 +159,14 @@ namespace Tests.UtilitiesDevice
         public void NetInterfaceMonitorFindsAnAddressThroughConnman()
         {
             Assert.True(NetInterfaceMonitor.IsAtLeastOneAddressAssigned());
-            Run("ip addr flush dev veth0");
+            Shell.Run("ip addr flush dev veth0");
             try
             {
                 Assert.False(NetInterfaceMonitor.IsAtLeastOneAddressAssigned());
             }
             finally
             {
-                Run("ip addr add 192.0.2.1/24 dev veth0");
+                Shell.Run("ip addr add 192.0.2.1/24 dev veth0");
             }
         }
 
@@ -189,7 +181,7 @@ namespace Tests.UtilitiesDevice
             monitor.Start();
             try
             {
-                Run("ip addr add 192.0.2.77/32 dev lo && ip addr del 192.0.2.77/32 dev lo");
+                Shell.Run("ip addr add 192.0.2.77/32 dev lo && ip addr del 192.0.2.77/32 dev lo");
                 SpinWait.SpinUntil(() => changes.Count >= 2, 5000);
 
                 NativeMethods.InterfaceChangeValue stale = new NativeMethods.InterfaceChangeValue { operation = 0, IPAdress = "192.0.2.99", InterfaceName = "lo", eventMark = 0 };
@@ -200,7 +192,7 @@ namespace Tests.UtilitiesDevice
                 monitor.Stop();
             }
 
-            Run("ip addr add 192.0.2.78/32 dev lo && ip addr del 192.0.2.78/32 dev lo");
+            Shell.Run("ip addr add 192.0.2.78/32 dev lo && ip addr del 192.0.2.78/32 dev lo");
             Thread.Sleep(500);
             Assert.Equal(new[] { "ADD lo 192.0.2.77", "DELETE lo None" }, changes.Select(c => c.Operation + " " + c.InterfaceName + " " + c.IPAddress).ToArray());
         }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
-using Extio3.Gls;
-using Extio3.Logging;
 using Extio3.Types;
 using Extio3.WebServiceModel;
 using Nito.AsyncEx;
@@ -485,8 +483,6 @@ namespace KVMClient.Internal
                     // cancelled first.
                     _monitoringThread.Join();
                     _cleanupUnawaitedTasksThread.Join();
-
-                    _progressQueue.Dispose();                    
                 }
             }
         }

@@ -1,5 +1,3 @@
-using Extio3;
-using Extio3.Logging;
 using System;
 
 namespace KVMClient.Internal

@@ -100,7 +100,7 @@ namespace KVMClient.Internal
                 upnpClient = new Client();
                 // Subscribe before BrowseAll so announcements arriving during the initial browse
                 // are not missed.
-                upnpClient.DeviceAddedOrUpdated += UpnpUnitAddedOrUpdatedHandler;
+                upnpClient.DeviceAdded += UpnpUnitAddedOrUpdatedHandler;
                 upnpClient.BrowseAll();
             }
         }
@@ -114,7 +114,7 @@ namespace KVMClient.Internal
             {
                 // Unsubscribe before disposing so no further progress is reported after
                 // deactivation.
-                upnpClient.DeviceAddedOrUpdated -= UpnpUnitAddedOrUpdatedHandler;
+                upnpClient.DeviceAdded -= UpnpUnitAddedOrUpdatedHandler;
                 upnpClient.Dispose();
                 upnpClient = null;
             }
