@@ -11,7 +11,7 @@ using log4net;
 
 namespace Matrox
 {
-    public class MatroxSv2FirmwareComponents
+    public partial class MatroxSv2FirmwareComponents
     {
         protected static readonly ILog Log =
             LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
