@@ -1,6 +1,7 @@
 #!/bin/bash
 # Builds the solution, then runs every test inside a network and mount namespace of this run's
-# own: loopback up with multicast routed on it, and a veth pair (veth0 192.0.2.1/24, veth1).
+# own: loopback up with multicast routed on it, and a veth pair (veth0 192.0.2.1/24, veth1),
+# under an X server of its own (Xvfb) for the updater window.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build KVMExtender.slnx -v q -nologo
@@ -15,4 +16,4 @@ ip -n "$NS" addr add 192.0.2.1/24 dev veth0
 ip -n "$NS" link set veth0 up
 ip -n "$NS" link set veth1 up
 ip netns exec "$NS" unshare -m --propagation private \
-    env PATH="$PWD/stubs/connman:$PATH" dotnet test KVMExtender.slnx --no-build -nologo "$@"
+    env PATH="$PWD/stubs/connman:$PATH" xvfb-run -a -s "-screen 0 1024x768x24" dotnet test KVMExtender.slnx --no-build -nologo "$@"

@@ -9,7 +9,9 @@ own state: 64-byte reports, a zero report id, then "<sequence> <command>"; repli
 
 Usage: sv2device.py --sysfs-root DIR --dev-root DIR --media-root DIR --state-dir DIR
            [--reboot-seconds N] --device serial=S,version=V,product=P[,hw=N][,usb=N]
-           [,boot=/dev/mmcblk0p2][,pcb=X][,subsys=X][,remote=SERIAL:VERSION:PRODUCT:HW] ...
+           [,boot=/dev/mmcblk0p2][,pcb=X][,subsys=X][,remote=SERIAL:VERSION:PRODUCT:HW]
+           [,corrupt=FILE] ...
+corrupt=FILE spoils that file on the device's storage when an update starts (a bad copy).
 Each device keeps STATE/<serial>/storage (its USB storage, bind-mounted on MEDIA/SV2-<serial>
 when asked; needs root in a mount namespace of the run's own) and STATE/<serial>/logs.
 Prints "ready" once the devices are there, and runs until killed.
@@ -27,6 +29,7 @@ class Device:
         self.hw, self.usb = fields.get('hw', '1'), fields.get('usb', '1')
         self.pcb, self.subsys = fields.get('pcb', '0000'), fields.get('subsys', '0000')
         self.normal_boot = self.boot = fields.get('boot', '/dev/mmcblk0p2')
+        self.corrupt = fields.get('corrupt')
         self.remote = None
         if 'remote' in fields:
             serial, version, product, hw = fields['remote'].split(':')
@@ -112,6 +115,9 @@ class Device:
             return 'OK', ''
         if words[0] == 'UPDATE' and words[1:2] == ['START'] and len(words) > 2:
             self.update = {'state': 'RUNNING 0 Checking files'}
+            if self.corrupt and os.path.exists(os.path.join(self.storage, self.corrupt)):
+                with open(os.path.join(self.storage, self.corrupt), 'ab') as spoiled:
+                    spoiled.write(b'!')
             threading.Thread(target=self.run_update, args=(words[2:],), daemon=True).start()
             return 'OK', ''
         if command == 'UPDATE STATUS':
@@ -137,7 +143,10 @@ class Device:
                     if not file_name:
                         continue
                     path = os.path.join(self.storage, file_name)
+                    wanted = component.findtext('VERSION') or ''
                     if not os.path.exists(path):
+                        if '%' in wanted or wanted == self.version:
+                            continue
                         raise ValueError('missing file ' + file_name)
                     data = open(path, 'rb').read()
                     expected = component.findtext('SHA256') or component.findtext('MD5')

@@ -201,15 +201,17 @@ namespace Sv2Updater
         /// </summary>
         public void StartUpdateProcess()
         {
+            // Each package's component list keeps only the components whose version the device
+            // doesn't have; the complete list keeps them all.
             List<MatroxSv2FirmwareComponents.UpdatePackageContents> toApply = new List<MatroxSv2FirmwareComponents.UpdatePackageContents>();
             if (package != null && (DeviceStatus == Status.RequiresUpdate || updateAll))
             {
-                toApply.Add(package);
+                toApply.Add(ForVersion(package, Version));
             }
 
-            if (remotePackage != null && RemoteDeviceStatus == Status.RequiresUpdate && !toApply.Contains(remotePackage))
+            if (remotePackage != null && RemoteDeviceStatus == Status.RequiresUpdate && !toApply.Any(p => p.FileName == remotePackage.FileName))
             {
-                toApply.Add(remotePackage);
+                toApply.Add(ForVersion(remotePackage, RemoteVersion));
             }
 
             if (RemoteDeviceStatus == Status.RequiresUpdate)
@@ -262,6 +264,13 @@ namespace Sv2Updater
 
             Report(50, resources.GetString("StatusUpdating"));
             FollowUpdate();
+        }
+
+        private static MatroxSv2FirmwareComponents.UpdatePackageContents ForVersion(MatroxSv2FirmwareComponents.UpdatePackageContents contents, string version)
+        {
+            MatroxSv2FirmwareComponents.UpdatePackageContents copy = MatroxSv2FirmwareComponents.Copy(contents);
+            copy.FirmwareComponentList.RemoveAll(component => MatroxSv2FirmwareComponents.VersionMatch(component, version));
+            return copy;
         }
 
         private void FollowUpdate()
