@@ -135,25 +135,29 @@ class Device:
             for package_file in package_files:
                 root = ElementTree.parse(os.path.join(self.storage, package_file)).getroot()
                 products += [e.text for e in root if e.tag.upper() == 'PRODUCTIDENTIFIER']
-                for component in (e for e in root if len(e) and e.find('NAME') is not None):
-                    file_name, size = component.findtext('FILE'), component.findtext('SIZE')
-                    first = first or component.findtext('VERSION')
-                    if component.find('PRIMARYCOMPONENT') is not None:
-                        primary = component.findtext('VERSION')
+                for element in root:
+                    # Tag names are read without regard to case, as the updater reads them.
+                    component = dict((child.tag.upper(), child.text or '') for child in element)
+                    if 'NAME' not in component or element.tag.upper() == 'SUPPORTFILE':
+                        continue
+                    wanted = component.get('VERSION', '')
+                    first = first or wanted
+                    if 'PRIMARYCOMPONENT' in component:
+                        primary = wanted
+                    file_name = component.get('FILE')
                     if not file_name:
                         continue
                     path = os.path.join(self.storage, file_name)
-                    wanted = component.findtext('VERSION') or ''
                     if not os.path.exists(path):
                         if '%' in wanted or wanted == self.version:
                             continue
                         raise ValueError('missing file ' + file_name)
                     data = open(path, 'rb').read()
-                    expected = component.findtext('SHA256') or component.findtext('MD5')
-                    digest = (hashlib.sha256 if component.findtext('SHA256') else hashlib.md5)(data).hexdigest()
-                    if (size and int(size) != len(data)) or (expected and expected.lower() != digest):
+                    expected = component.get('SHA256') or component.get('MD5')
+                    digest = (hashlib.sha256 if component.get('SHA256') else hashlib.md5)(data).hexdigest()
+                    if ('SIZE' in component and int(component['SIZE']) != len(data)) or (expected and expected.lower() != digest):
                         raise ValueError('altered file ' + file_name)
-                    steps.append(component.findtext('NAME'))
+                    steps.append(component['NAME'])
             version = primary or first
             for index, step in enumerate(steps):
                 update['state'] = 'RUNNING %d Writing %s' % (100 * index // len(steps), step)
@@ -166,7 +170,7 @@ class Device:
                 done += ' %s %s' % (self.remote['SERIAL'], version)
             self.log('updated to ' + version)
             update['state'] = done
-        except (OSError, ValueError, ElementTree.ParseError) as error:
+        except (OSError, ValueError, TypeError, ElementTree.ParseError) as error:
             self.log('update failed: %s' % error)
             update['state'] = 'FAILED %s' % error
 

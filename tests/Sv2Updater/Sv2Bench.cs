@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -170,6 +171,35 @@ namespace Tests.Sv2Updater
         {
             Shell.Run($"xdotool mousemove --window {Windows().First(w => w.Name == name).Id} 10 10 click 1");
         }
+
+        /// <summary>
+        /// Asks the window to close, as a window manager's close button does (WM_DELETE_WINDOW).
+        /// </summary>
+        public void Close(string name)
+        {
+            IntPtr window = (IntPtr)Convert.ToInt64(Windows().First(w => w.Name == name).Id, 16);
+            IntPtr display = XOpenDisplay(IntPtr.Zero);
+            long[] clientMessage = new long[24];
+            clientMessage[0] = 33; // ClientMessage
+            clientMessage[4] = (long)window;
+            clientMessage[5] = (long)XInternAtom(display, "WM_PROTOCOLS", false);
+            clientMessage[6] = 32; // format
+            clientMessage[7] = (long)XInternAtom(display, "WM_DELETE_WINDOW", false);
+            XSendEvent(display, window, false, IntPtr.Zero, clientMessage);
+            XCloseDisplay(display);
+        }
+
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(IntPtr name);
+
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+
+        [DllImport("libX11.so.6")]
+        private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr eventMask, long[] clientMessage);
+
+        [DllImport("libX11.so.6")]
+        private static extern int XCloseDisplay(IntPtr display);
 
         public void Dispose()
         {
