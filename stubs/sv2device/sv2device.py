@@ -10,8 +10,9 @@ own state: 64-byte reports, a zero report id, then "<sequence> <command>"; repli
 Usage: sv2device.py --sysfs-root DIR --dev-root DIR --media-root DIR --state-dir DIR
            [--reboot-seconds N] --device serial=S,version=V,product=P[,hw=N][,usb=N]
            [,boot=/dev/mmcblk0p2][,pcb=X][,subsys=X][,remote=SERIAL:VERSION:PRODUCT:HW]
-           [,corrupt=FILE] ...
-corrupt=FILE spoils that file on the device's storage when an update starts (a bad copy).
+           [,corrupt=FILE][,stopboot=PARTITION] ...
+corrupt=FILE spoils that file on the device's storage when an update starts (a bad copy);
+stopboot=PARTITION is where "REBOOT STOP" brings it back (default /dev/mmcblk0p1).
 Each device keeps STATE/<serial>/storage (its USB storage, bind-mounted on MEDIA/SV2-<serial>
 when asked; needs root in a mount namespace of the run's own) and STATE/<serial>/logs.
 Prints "ready" once the devices are there, and runs until killed.
@@ -30,6 +31,7 @@ class Device:
         self.pcb, self.subsys = fields.get('pcb', '0000'), fields.get('subsys', '0000')
         self.normal_boot = self.boot = fields.get('boot', '/dev/mmcblk0p2')
         self.corrupt = fields.get('corrupt')
+        self.stop_boot = fields.get('stopboot', '/dev/mmcblk0p1')
         self.remote = None
         if 'remote' in fields:
             serial, version, product, hw = fields['remote'].split(':')
@@ -91,7 +93,7 @@ class Device:
             return 'OK', self.boot
         if words[0] == 'REBOOT':
             self.unmount()
-            self.boot = '/dev/mmcblk0p1' if words[1:] == ['STOP'] else self.normal_boot
+            self.boot = self.stop_boot if words[1:] == ['STOP'] else self.normal_boot
             self.rebooting_until = time.time() + self.reboot_seconds
             self.update = None
             self.log('rebooting to ' + self.boot)
