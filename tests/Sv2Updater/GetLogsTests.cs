@@ -16,7 +16,8 @@ namespace Tests.Sv2Updater
             {
                 Sv2Bench.WritePackage(bench.AppFolder, "2.1.0");
                 bench.StartUpdater();
-                bench.WaitUntil(() => bench.IsViewable("Get Logs") && bench.IsViewable("Close"), 30, "the rows");
+                bench.WaitUntilDetected();
+                Assert.True(bench.IsViewable("Close"));
 
                 bench.Click("Get Logs");
 
@@ -40,7 +41,8 @@ namespace Tests.Sv2Updater
             {
                 Sv2Bench.WritePackage(bench.AppFolder, "2.1.0");
                 bench.StartUpdater();
-                bench.WaitUntil(() => bench.IsViewable("Get Logs") && bench.IsViewable("Close"), 30, "the rows");
+                bench.WaitUntilDetected();
+                Assert.True(bench.IsViewable("Close"));
 
                 bench.Click("Get Logs");
 

@@ -158,6 +158,15 @@ namespace Tests.Sv2Updater
                 string.Join(", ", Windows().Where(w => w.Name != null).Select(w => w.Name)));
         }
 
+        /// <summary>
+        /// Waits until the rows have their status and detection has enabled the buttons (Get Logs shows then).
+        /// </summary>
+        public void WaitUntilDetected(params string[] serials)
+        {
+            WaitUntil(() => serials.All(s => Row(s)?.Length == 4) && IsViewable("Get Logs"), 30, "the detection");
+            Thread.Sleep(1000);
+        }
+
         public bool IsViewable(string name)
         {
             XWindow window = Windows().FirstOrDefault(w => w.Name == name);

@@ -18,7 +18,7 @@ namespace Tests.Sv2Updater
             {
                 Sv2Bench.WritePackage(bench.AppFolder, "2.1.0");
                 bench.StartUpdater();
-                bench.WaitUntil(() => bench.Row("TX0002") != null && bench.IsViewable("Update"), 30, "the rows");
+                bench.WaitUntilDetected("TX0002", "RX0001");
 
                 bench.Click("Update");
 
@@ -76,7 +76,7 @@ namespace Tests.Sv2Updater
             {
                 Sv2Bench.WritePackage(bench.AppFolder, "2.1.0");
                 bench.StartUpdater();
-                bench.WaitUntil(() => bench.IsViewable("Update"), 30, "the rows");
+                bench.WaitUntilDetected("RX0001");
                 bench.Click("Update");
                 bench.WaitUntil(() => bench.DeviceLog("TX0001").Contains("rebooting"), 30, "the update");
 
