@@ -219,7 +219,8 @@ namespace Tests.KVMClient
 
                 UnitSnapshot[] units = this.access.Monitor.Units.OrderBy(u => u.Uuid).ToArray();
                 Assert.Equal(new[] { UnitStandIn.Uuid(21), UnitStandIn.Uuid(22) }, units.Select(u => u.Uuid));
-                Assert.All(units, u => Assert.False(u.IsPresent));
+                Assert.False(this.reports.WaitFor(UnitSnapshotProgressType.UnitAdded, u => u.Uuid == UnitStandIn.Uuid(21)).IsPresent);
+                Assert.False(this.reports.WaitFor(UnitSnapshotProgressType.UnitAdded, u => u.Uuid == UnitStandIn.Uuid(22)).IsPresent);
                 Assert.Equal("Known RX", units[1].LastKnownFriendlyName);
 
                 Assert.Equal("Unit-21", this.WaitResponsive(21).LastKnownFriendlyName);
