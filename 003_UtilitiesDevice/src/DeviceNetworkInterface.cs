@@ -13,14 +13,16 @@ namespace Utilities.Device
             this.InterfaceName = Get<string>("Name", content);
             this.InterfaceType = Get<string>("Type", content);
             this.InterfaceState = Get<string>("State", content);
-            if (Get<Dictionary<string, string>>("Ethernet", content) != null)
+            Dictionary<string, string> ethernet = Get<Dictionary<string, string>>("Ethernet", content);
+            if (ethernet != null)
             {
-                this.Ethernet = new EthernetSettings(Get<Dictionary<string, string>>("Ethernet", content));
+                this.Ethernet = new EthernetSettings(ethernet);
             }
 
-            if (Get<Dictionary<string, string>>("IPv4", content) != null)
+            Dictionary<string, string> ipv4 = Get<Dictionary<string, string>>("IPv4", content);
+            if (ipv4 != null)
             {
-                this.IPV4 = new IPV4Settings(Get<Dictionary<string, string>>("IPv4", content), Get<Dictionary<string, string>>("IPv4.Configuration", content));
+                this.IPV4 = new IPV4Settings(ipv4, Get<Dictionary<string, string>>("IPv4.Configuration", content));
             }
 
             this.IPV6 = new IPV6Settings(Get<Dictionary<string, string>>("IPv6", content));

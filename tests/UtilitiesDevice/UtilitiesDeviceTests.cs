@@ -116,7 +116,6 @@ namespace Tests.UtilitiesDevice
             using (Socket notifySocket = new Socket(AddressFamily.Unix, SocketType.Dgram, ProtocolType.Unspecified))
             {
                 notifySocket.Bind(new UnixEndPoint(socketPath));
-                notifySocket.ReceiveTimeout = 5000;
                 Environment.SetEnvironmentVariable("NOTIFY_SOCKET", socketPath);
                 Environment.SetEnvironmentVariable("WATCHDOG_USEC", "200000");
                 bool checkPasses = false;

@@ -93,16 +93,6 @@ namespace Sv2Updater
 
         public ProgressIndicator ProgressIndicator { get; private set; }
 
-        public string VersionText
-        {
-            get { return labelVersion.Text; }
-        }
-
-        public string StatusText
-        {
-            get { return labelStatus.Text; }
-        }
-
         internal void SetVersion(string version)
         {
             labelVersion.Text = version;

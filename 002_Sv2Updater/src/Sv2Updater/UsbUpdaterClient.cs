@@ -225,7 +225,7 @@ namespace Sv2Updater
             foreach (MatroxSv2FirmwareComponents.UpdatePackageContents contents in toApply)
             {
                 long totalSize;
-                if (!reader.ValidateComponents(sourceFolder, contents, (percent, message) => Report(percent, message)))
+                if (!reader.ValidateComponents(sourceFolder, contents, Report))
                 {
                     Fail(resources.GetString("StatusPackageInvalid"));
                     return;
