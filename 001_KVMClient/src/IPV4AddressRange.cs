@@ -43,7 +43,7 @@ namespace KVMClient
 
 			// The number after the slash is the network prefix length. For example, a host mask
 			// covering 8 bits gives "/24".
-			asString = firstAddress.ToString() + '-' + LastAddress.ToString() + '/' + (32 - IPV4Address.GetHostMaskBitCount(hostMask));
+			asString = FirstAddress.ToString() + '-' + LastAddress.ToString() + '/' + (32 - IPV4Address.GetHostMaskBitCount(hostMask));
 		}
 
 		/// <summary>

@@ -94,6 +94,9 @@ namespace Tests.KVMClient
             Assert.Equal(254, range.UsableAddressCount);
             Assert.Equal(254, range.Count());
 
+            Assert.True(IPV4AddressRange.TryParse("10.0.0.9-10.0.0.3/24", out range));
+            Assert.Equal("10.0.0.3-10.0.0.9/24", range.ToString());
+
             Assert.False(IPV4AddressRange.TryParse("10.0.0.1/24-10.0.0.9", out range));
             Assert.False(IPV4AddressRange.TryParse("10.0.0.1-10.0.0.x/24", out range));
             Assert.False(IPV4AddressRange.TryParse(" ", out range));
