@@ -148,8 +148,9 @@ namespace Tests.Sv2Updater
         /// </summary>
         public string[] Row(string serial)
         {
-            XWindow label = Windows().FirstOrDefault(w => w.Name == serial);
-            return label == null ? null : Windows().Where(w => w.Parent?.Id == label.Parent.Id && w.Name != null).Select(w => w.Name).ToArray();
+            List<XWindow> windows = Windows();
+            XWindow label = windows.FirstOrDefault(w => w.Name == serial);
+            return label == null ? null : windows.Where(w => w.Parent?.Id == label.Parent.Id && w.Name != null).Select(w => w.Name).ToArray();
         }
 
         public void WaitUntil(Func<bool> condition, int seconds, string what)
@@ -170,9 +171,14 @@ namespace Tests.Sv2Updater
         public bool IsViewable(string name)
         {
             XWindow window = Windows().FirstOrDefault(w => w.Name == name);
-            using (Process info = Process.Start(new ProcessStartInfo("xwininfo", "-id " + window?.Id) { UseShellExecute = false, RedirectStandardOutput = true }))
+            if (window == null)
             {
-                return window != null && info.StandardOutput.ReadToEnd().Contains("IsViewable");
+                return false;
+            }
+
+            using (Process info = Process.Start(new ProcessStartInfo("xwininfo", "-id " + window.Id) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                return info.StandardOutput.ReadToEnd().Contains("IsViewable");
             }
         }
 
