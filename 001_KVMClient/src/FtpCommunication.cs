@@ -133,8 +133,7 @@ namespace KVMClient
                         byte[] payload = new byte[maxBlockSize];
 
                         // Only one full pass completes, because success is set right after it. If
-                        // the initial request stream cannot be opened, this loop keeps retrying
-                        // with no limit and no delay.
+                        // the initial request stream cannot be opened, the upload fails.
                         while (!success)
                         {
                             try
@@ -158,7 +157,8 @@ namespace KVMClient
                             }
                             if (!writeEnabled)
                             {
-                                continue;
+                                sourceStream.Close();
+                                break;
                             }
 
                             long totalSent = 0;
@@ -206,8 +206,7 @@ namespace KVMClient
 
                                     // This loop recovers a broken stream. It asks the server how
                                     // many bytes it already holds, then reopens the file in append
-                                    // mode from that point. It retries with no limit until a
-                                    // stream opens.
+                                    // mode from that point. If that fails, the upload fails.
                                     while (!writeEnabled)
                                     {
                                         try
@@ -221,11 +220,11 @@ namespace KVMClient
                                             response.Close();
 
                                             // The resume offset within the current block is the
-                                            // server size modulo the block size. With 4 MiB blocks
-                                            // and 9 MiB already stored, writing restarts 1 MiB
-                                            // into the block held in payload. This assumes the
-                                            // server size ends inside the current block.
-                                            payloadOffset = (int)(partialFileSize % maxBlockSize);
+                                            // server size less the bytes of the earlier blocks.
+                                            // With 4 MiB blocks and 9 MiB already stored, writing
+                                            // restarts 1 MiB into the block held in payload; with
+                                            // the whole block stored, nothing is left to write.
+                                            payloadOffset = (int)(partialFileSize - totalSent);
                                             payloadSize = Math.Min(remainingFileSize - totalSent, maxBlockSize) -
                                                           payloadOffset;
 
@@ -247,6 +246,8 @@ namespace KVMClient
                                             Log.Error(
                                                 "FtpCommunication.SendFile access retry threw exception",
                                                 e);
+                                            sourceStream.Close();
+                                            return false;
                                         }
                                     }
                                 }
@@ -261,7 +262,7 @@ namespace KVMClient
                             {
                                 // Closing the request stream finishes the transfer. GetResponse
                                 // then collects the server's final reply, so a failure here is
-                                // logged but the upload is still reported as successful.
+                                // logged and the upload is reported as failed.
                                 sourceStream.Close();
                                 requestStream.Close();
 
@@ -273,6 +274,7 @@ namespace KVMClient
                                 Log.Error(
                                     "FtpCommunication.SendFile cleanup threw exception",
                                     e);
+                                return false;
                             }
 
                             success = true;

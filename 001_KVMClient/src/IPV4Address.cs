@@ -290,8 +290,8 @@ namespace KVMClient
         /// <returns>True if less than.</returns>
         public static bool operator <(IPV4Address value1, IPV4Address value2)
         {
-            int? tempInt1 = value1?.address;
-            int? tempInt2 = value2?.address;
+            uint? tempInt1 = (uint?)value1?.address;
+            uint? tempInt2 = (uint?)value2?.address;
 
             return ((tempInt1.GetValueOrDefault() < tempInt2.GetValueOrDefault()) && (tempInt1.HasValue && tempInt2.HasValue));
         }
@@ -304,8 +304,8 @@ namespace KVMClient
         /// <returns>True if less than or equal.</returns>
         public static bool operator <=(IPV4Address value1, IPV4Address value2)
         {
-            int? tempInt1 = value1?.address;
-            int? tempInt2 = value2?.address;
+            uint? tempInt1 = (uint?)value1?.address;
+            uint? tempInt2 = (uint?)value2?.address;
 
             return ((tempInt1.GetValueOrDefault() <= tempInt2.GetValueOrDefault()) && (tempInt1.HasValue && tempInt2.HasValue));
         }
@@ -318,8 +318,8 @@ namespace KVMClient
         /// <returns>True if greater than address.</returns>
         public static bool operator >(IPV4Address value1, IPV4Address value2)
         {
-            int? tempInt1 = value1?.address;
-            int? tempInt2 = value2?.address;
+            uint? tempInt1 = (uint?)value1?.address;
+            uint? tempInt2 = (uint?)value2?.address;
 
             return ((tempInt1.GetValueOrDefault() > tempInt2.GetValueOrDefault()) && (tempInt1.HasValue && tempInt2.HasValue));
         }
@@ -332,8 +332,8 @@ namespace KVMClient
         /// <returns>True if greater than address.</returns>
         public static bool operator >=(IPV4Address value1, IPV4Address value2)
         {
-            int? tempInt1 = value1?.address;
-            int? tempInt2 = value2?.address;
+            uint? tempInt1 = (uint?)value1?.address;
+            uint? tempInt2 = (uint?)value2?.address;
 
             return ((tempInt1.GetValueOrDefault() >= tempInt2.GetValueOrDefault()) && (tempInt1.HasValue && tempInt2.HasValue));
         }

@@ -10,7 +10,7 @@ namespace KVMClient
 	/// </summary>
 	public class IPV4AddressRange : IEnumerable<Uri>
 	{
-		readonly string asString;
+		string asString;
 		IPV4Address firstAddress;
 		IPV4Address lastAddress;
 
@@ -58,13 +58,13 @@ namespace KVMClient
 			int firstAddressNetworkPortion = this.FirstAddress.IntegerValue & ~this.HostMask;
 			int lastAddressNetworkPortion = this.LastAddress.IntegerValue & ~this.HostMask;
 
-			// Because divisor equals the same shift, the first term below is always 1 and the
-			// starting exclusion count is 2.
-			int divisor = firstAddressNetworkPortion >> bitCount;
+			// Two addresses are excluded for each subnet that the range touches. The shifts are
+			// unsigned, so a subnet of 128.0.0.0 and above keeps its place in the count.
+			int divisor = (int)((uint)firstAddressNetworkPortion >> bitCount);
 
 			int countOfExcludedAddresses =
 				(
-					(firstAddressNetworkPortion >> bitCount)
+					(int)((uint)lastAddressNetworkPortion >> bitCount)
 					- divisor
 					+ 1
 				) * 2;
@@ -122,6 +122,7 @@ namespace KVMClient
 					this.firstAddress = new IPV4Address(value.IntegerValue);
 
 					UsableAddressCount = ComputeTotalUsableAddresses();
+					asString = FirstAddress.ToString() + '-' + LastAddress.ToString() + '/' + (32 - IPV4Address.GetHostMaskBitCount(HostMask));
 				}
 			}
 		}
@@ -151,6 +152,7 @@ namespace KVMClient
 					this.lastAddress = new IPV4Address(value.IntegerValue);
 
 					UsableAddressCount = ComputeTotalUsableAddresses();
+					asString = FirstAddress.ToString() + '-' + LastAddress.ToString() + '/' + (32 - IPV4Address.GetHostMaskBitCount(HostMask));
 				}
 			}
 		}
@@ -254,23 +256,26 @@ namespace KVMClient
 				else
 					next++;
 				
-				// Stopping at int.MaxValue keeps the increment from overflowing.
+				// Addresses compare unsigned; stopping at 255.255.255.255 keeps the increment from
+				// wrapping around.
 				if(
-					next > lastAddress
-					|| next == int.MaxValue)
+					(uint)next > (uint)lastAddress
+					|| next == -1)
 				{
 					Current = null;
 					return false;
 				}
 
 
-				// Moves past a network or broadcast address by one step only, then checks the
-				// bounds again below.
-				if ((next & hostMask) == 0 || (next & hostMask) == hostMask)
+				// Moves past a broadcast address and the network address that follows it, then
+				// checks the bounds again below.
+				if ((next & hostMask) == hostMask)
+					next++;
+				if ((next & hostMask) == 0)
 					next++;
 
-				if (next > lastAddress
-					|| next == int.MaxValue)
+				if ((uint)next > (uint)lastAddress
+					|| next == -1)
 				{
 					Current = null;
 					return false;

@@ -753,12 +753,11 @@ namespace KVMClient
 			}
 
 			Log.Debug("Resuming monitoring...", "ResumeMonitoringAsync");
-			Dictionary<string, EditableUnitSnapshot>.ValueCollection snapshots;
+			List<EditableUnitSnapshot> snapshots;
 			lock (this.snapshotsByUuidSyncLock)
 			{
-				// Only the live values view is taken here, not a copy, so the enumeration below
-				// runs outside the lock.
-				snapshots = this.snapshotsByUuid.Values;
+				// A copy is taken, so the enumeration below runs outside the lock.
+				snapshots = this.snapshotsByUuid.Values.ToList();
 			}
 
 			var taskList = new List<Task>();
@@ -822,7 +821,7 @@ namespace KVMClient
 				var taskList = new List<Task>();
 				// At most ProcessorCount role requests are started at first; each completion below
 				// starts the next, so no more than that run at once.
-				for (var index = 0; index < maximumUnitsAtOnce && index < unitToContact.Count; ++index)
+				for (var index = 0; index < maximumUnitsAtOnce && unitToContact.Count > 0; ++index)
 				{
 					if (unitToContact.Count == 0)
 					{
@@ -1306,7 +1305,7 @@ namespace KVMClient
 									if (context.CommonInformation != null)
 									{
 										existingContext.CommonInformation = context.CommonInformation;
-										var physicalAddressFromSnapshot = context.CommonInformation.EthernetInterfaces.FirstOrDefault(ei => ei.InUse)?.PhysicalAddress;
+										var physicalAddressFromSnapshot = context.CommonInformation.EthernetInterfaces?.FirstOrDefault(ei => ei.InUse)?.PhysicalAddress;
 										// A physical address already valid on the snapshot wins;
 										// the context value is used only to fill a missing,
 										// unparsable or zero one.
@@ -1650,14 +1649,14 @@ namespace KVMClient
 				throw new InvalidOperationException("Can't stop playback while recording is in progress");
 			}
 
-			// The reader is never cleared here, so manual changes, suspension and recording stay
-			// blocked after playback stops.
+			// Clearing the reader lets manual changes, suspension and recording go on again.
 			if (this.playbackCancelSource != null)
 			{
 				this.playbackCancelSource.Cancel();
 				this.playbackCancelSource.Dispose();
 				this.playbackCancelSource = null;
 			}
+			this.recordingReader = null;
 		}
 
 		private async Task RecordDiscoveryIfActive(string urn, string uuid, bool isPresent, Uri uri)
@@ -1794,6 +1793,9 @@ namespace KVMClient
 				}
 			}
 			while (line != null);
+
+			// Ends this playback unless a newer one has already taken its place.
+			Interlocked.CompareExchange(ref this.recordingReader, null, reader);
 		}
 	}
 }

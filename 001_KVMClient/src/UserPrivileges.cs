@@ -22,7 +22,8 @@ namespace KVMClient {
     public static bool operator ==(UserPrivileges left, UserPrivileges right) {
       if(object.ReferenceEquals(left, right)) return true;
       if(left is null || right is null) return false;
-      return left.Equals(right);
+      // Through object, so a derived type's own Equals decides.
+      return left.Equals((object)right);
     }
     public static bool operator !=(UserPrivileges left, UserPrivileges right) { return !(left == right); }
     public override bool Equals(object obj) { return Equals(obj as UserPrivileges); }

@@ -5,7 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Extio3.Types;
@@ -97,9 +99,34 @@ namespace Tests.KVMClient
             Assert.True(IPV4AddressRange.TryParse("10.0.0.9-10.0.0.3/24", out range));
             Assert.Equal("10.0.0.3-10.0.0.9/24", range.ToString());
 
+            Assert.True(IPV4AddressRange.TryParse("10.0.0.250-10.0.1.5/24", out range));
+            Assert.Equal(10, range.UsableAddressCount);
+            Assert.Equal(10, range.Count());
+            Assert.DoesNotContain(new Uri("http://10.0.1.0/"), range);
+            range.LastAddress = new IPV4Address(new byte[] { 10, 0, 1, 9 });
+            Assert.Equal("10.0.0.250-10.0.1.9/24", range.ToString());
+            Assert.True(new IPV4Address(new byte[] { 192, 168, 1, 1 }) > new IPV4Address(new byte[] { 10, 0, 0, 1 }));
+
             Assert.False(IPV4AddressRange.TryParse("10.0.0.1/24-10.0.0.9", out range));
             Assert.False(IPV4AddressRange.TryParse("10.0.0.1-10.0.0.x/24", out range));
             Assert.False(IPV4AddressRange.TryParse(" ", out range));
+        }
+
+        [Fact]
+        public void SelfSignedCertificatesMustStillNameTheUnit()
+        {
+            string pem = Path.Combine(Path.GetTempPath(), "cert-" + Guid.NewGuid().ToString("N") + ".pem");
+            Shell.Run($"openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=elsewhere -keyout /dev/null -out {pem} 2>/dev/null");
+            X509Certificate certificate = new X509Certificate2(pem);
+            try
+            {
+                Assert.True(UnitAccess.ValidateRemoteCertificateDelegate(null, certificate, null, SslPolicyErrors.RemoteCertificateChainErrors));
+                Assert.False(UnitAccess.ValidateRemoteCertificateDelegate(null, certificate, null, SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
+            }
+            finally
+            {
+                UnitAccess.Instance.Dispose();
+            }
         }
 
         [Fact]
@@ -144,6 +171,10 @@ namespace Tests.KVMClient
 
                     Assert.False(await FtpCommunication.SendFileAsync(local + ".missing", $"ftp://127.0.0.1:{port}/none.bin", progress));
                     Assert.False(await FtpCommunication.ReceiveFileAsync($"ftp://127.0.0.1:{port}/none.bin", downloaded));
+
+                    Task<bool> unreachable = FtpCommunication.SendFileAsync(local, $"ftp://127.0.0.1:{port + 1}/upload.bin", progress);
+                    Assert.Same(unreachable, await Task.WhenAny(unreachable, Task.Delay(20000)));
+                    Assert.False(unreachable.Result);
                 }
                 finally
                 {

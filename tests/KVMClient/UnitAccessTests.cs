@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -81,6 +82,12 @@ namespace Tests.KVMClient
                 this.WaitResponsive(5);
                 this.WaitResponsive(6);
                 Assert.Equal(new[] { UnitStandIn.Uuid(5), UnitStandIn.Uuid(6) }, this.access.Monitor.Units.Select(u => u.Uuid).OrderBy(u => u));
+
+                using (CancellationTokenSource limit = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
+                {
+                    Assert.Equal(2, await this.access.ScanAddressRangeAsync(
+                        range, limit.Token, TimeSpan.FromSeconds(2), 1, new Progress<UnitDiscoveryEntry>(), new Progress<UnitIPProgressInfo>()));
+                }
             }
         }
 
@@ -131,6 +138,10 @@ namespace Tests.KVMClient
                 SV2UserPrivileges privileges = Assert.IsType<SV2UserPrivileges>(unit.UserPrivileges);
                 Assert.True(privileges.IsAdmin);
                 Assert.False(privileges.IsDefaultAdmin);
+
+                this.access.SV2Credentials = new Credentials { UserName = "owner", Password = "secret" };
+                unit = this.reports.WaitFor(UnitSnapshotProgressType.UnitUserTableChanged, u => (u.UserPrivileges as SV2UserPrivileges)?.IsDefaultAdmin == true);
+                Assert.True(unit.UserPrivileges.IsAdmin);
 
                 this.access.SV2Password = "wrong";
                 unit = this.reports.WaitFor(UnitSnapshotProgressType.UnitUserTableChanged, u => u.UserPrivileges?.IsAuthorized == false);
@@ -203,6 +214,17 @@ namespace Tests.KVMClient
                 await this.access.StartMonitoringAsync(None);
                 this.WaitResponsive(20);
             }
+        }
+
+        [Fact]
+        public async Task StoppedPlaybackLetsRecordingStart()
+        {
+            UnitsMonitor monitor = (UnitsMonitor)this.access.Monitor;
+            monitor.StartPlayback(new StringReader(string.Empty), false);
+            monitor.StopPlayback();
+
+            await monitor.StartRecordingAsync(new StringWriter());
+            await monitor.StopRecordingAsync();
         }
 
         [Fact]

@@ -16,12 +16,14 @@ namespace Tests.KVMClient
     {
         public const string Admin = "admin:secret:admin";
 
+        public const string DefaultAdmin = "owner:secret:defaultadmin";
+
         private readonly Process process;
 
         public UnitStandIn(bool multicast, params string[] units)
         {
             string script = Path.Combine(Path.GetDirectoryName(typeof(UnitStandIn).Assembly.Location), "../../../../stubs/unit/unit.py");
-            string arguments = script + (multicast ? " --multicast" : string.Empty) + " --user " + Admin +
+            string arguments = script + (multicast ? " --multicast" : string.Empty) + " --user " + Admin + " --user " + DefaultAdmin +
                 string.Concat(units.Select(u => " --unit " + u));
             this.process = Process.Start(new ProcessStartInfo("/usr/bin/python3", arguments)
             {

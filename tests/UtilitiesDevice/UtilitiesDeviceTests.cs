@@ -71,6 +71,9 @@ namespace Tests.UtilitiesDevice
             Assert.Equal(80, loaded.Brightness);
             Assert.Equal("left", loaded.Name);
             Assert.Null(DisplaySettings.LoadFrom(file + ".missing"));
+
+            Assert.Throws<InvalidOperationException>(() => new DisplaySettings { Brightness = 20, Name = "bad\u0001" }.SaveTo(file));
+            Assert.Equal("left", DisplaySettings.LoadFrom(file).Name);
         }
 
         [Fact]

@@ -96,8 +96,9 @@ namespace KVMClient.Internal
             while (!cancellationToken.IsCancellationRequested &&
                 (anyAddressRemaining || activeTasks.Count > 0))
             {
-                // Scan the entire address range
-                while (anyAddressRemaining && (maxConcurrentContactAttempts - activeTasks.Count)/unitTypeUrns.Count > 0)
+                // Scan the entire address range; one address at a time is always let through, even
+                // when its unit types outnumber the allowed concurrent attempts.
+                while (anyAddressRemaining && (activeTasks.Count == 0 || maxConcurrentContactAttempts - activeTasks.Count >= unitTypeUrns.Count))
                 {
                     anyAddressRemaining = uriEnumerator.MoveNext();
 
@@ -199,6 +200,15 @@ namespace KVMClient.Internal
                         Log.Error("Completed task not found in active task dictionary!", "ScanAsync");
                     }
                 }
+            }
+
+            // Cancelled contacts still running are waited for before their resources are disposed.
+            try
+            {
+                await Task.WhenAll(activeTasks).ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
             }
 
             // Cleanup any allocated resources

@@ -291,7 +291,8 @@ namespace KVMClient.Internal
                     }
 
                     // This check prevents a later Task.Delay on a disposed source once the
-                    // monitoring thread has stopped.
+                    // monitoring thread has stopped; a dispose that comes between the check and
+                    // the Token read is caught below.
                     if (!_disposeCTS.IsCancellationRequested)
                     {
                         try
@@ -299,6 +300,7 @@ namespace KVMClient.Internal
                             await Task.Delay(1000, _disposeCTS.Token);
                         }
                         catch (OperationCanceledException){}
+                        catch (ObjectDisposedException){}
                     }
                 }
             }));

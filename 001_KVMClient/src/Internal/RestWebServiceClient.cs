@@ -79,7 +79,11 @@ namespace KVMClient.Internal
                         }
                     }
                 }
-                return true;
+                // A tolerated chain still has its host name checked below.
+                if (!sslPolicyErrors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch))
+                {
+                    return true;
+                }
             }
             if (sslPolicyErrors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch))
             {

@@ -115,13 +115,9 @@ namespace Utilities.Internal.Shared
             // thread-safety
             lock (syncLock)
             {
-                // The old file is deleted before the new one is written. If serialization then
-                // fails, the previous contents are lost and a partial file may remain.
-                FileInfo f = new FileInfo(file);
-                if (f.Exists)
-                {
-                    f.Delete();
-                }
+                // The object is written to a temporary file first. The old file is replaced only
+                // once serialization has succeeded; a failure reaches the caller.
+                string temporaryFile = file + ".tmp";
 
                 // set up the writer properties
                 XmlWriterSettings writerSettings = new XmlWriterSettings();
@@ -134,7 +130,7 @@ namespace Utilities.Internal.Shared
 
                 try
                 {
-                    writer = XmlWriter.Create(file, writerSettings);
+                    writer = XmlWriter.Create(temporaryFile, writerSettings);
 
                     // serialize the object to the xml file
                     XmlSerializer serializer = new XmlSerializer(valueToSave.GetType());
@@ -142,6 +138,9 @@ namespace Utilities.Internal.Shared
                 }
                 catch (InvalidOperationException)
                 {
+                    writer?.Close();
+                    File.Delete(temporaryFile);
+                    throw;
                 }
                 finally
                 {
@@ -149,6 +148,13 @@ namespace Utilities.Internal.Shared
                     if (writer != null)
                         writer.Close();
                 }
+
+                FileInfo f = new FileInfo(file);
+                if (f.Exists)
+                {
+                    f.Delete();
+                }
+                File.Move(temporaryFile, file);
             }
         }
 
