@@ -18,12 +18,13 @@ namespace Tests.Sv2Updater
                 bench.StartUpdater();
                 bench.WaitUntilDetected();
                 Assert.True(bench.IsViewable("Close"));
+                File.WriteAllText(Path.Combine(bench.AppFolder, "TX0011-logs.zip"), "an earlier archive");
 
                 bench.Click("Get Logs");
 
                 // Mono draws the message box's text itself, so only its OK button has a window name.
                 bench.WaitUntil(() => bench.IsViewable("OK"), 120, "the message");
-                Assert.True(File.Exists(Path.Combine(bench.AppFolder, "TX0011-logs.zip")));
+                Assert.NotEqual("an earlier archive", File.ReadAllText(Path.Combine(bench.AppFolder, "TX0011-logs.zip")));
                 Assert.True(File.Exists(Path.Combine(bench.AppFolder, "TX0012-logs.zip")));
                 string log = bench.DeviceLog("TX0011");
                 Assert.True(log.IndexOf("lock extended boot1") < log.IndexOf("logs packed") && log.IndexOf("logs packed") < log.LastIndexOf("unlock"), log);

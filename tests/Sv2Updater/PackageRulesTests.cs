@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Matrox;
 using Xunit;
 
@@ -68,8 +69,24 @@ namespace Tests.Sv2Updater
             File.WriteAllText(folder + "spoiled-edid.bin", "longer than the EDID");
             Assert.False(reader.ValidateComponents(folder, contents, (percent, message) => messages.Add(percent + " " + message)));
 
+            MatroxSv2FirmwareComponents.FirmwareComponent edid = contents.FirmwareComponentList[0];
+            edid.UpdateFileName = "sha256-only.bin";
+            edid.UpdateFileMD5 = null;
+            edid.UpdateFileSha256 = new string('0', 64);
+            File.WriteAllBytes(folder + "sha256-only.bin", new byte[edid.Size]);
+            Assert.False(reader.ValidateComponents(folder, contents, (percent, message) => messages.Add(percent + " " + message)));
+
             Assert.StartsWith("-1 MD5 sum does not match for file: spoiled-fw.bin", messages[0]);
             Assert.StartsWith("-1 Size does not match for file: spoiled-edid.bin", messages[1]);
+            Assert.StartsWith("-1 SHA256 sum does not match for file: sha256-only.bin", messages[2]);
+
+            edid.UpdateFileName = "held.bin";
+            File.WriteAllBytes(folder + "held.bin", new byte[edid.Size]);
+            using (File.Open(folder + "held.bin", FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.ThrowsAny<IOException>(() => reader.ValidateComponents(folder, contents, null));
+            }
+            Assert.True(Task.Run(() => reader.ValidateComponents(folder, contents, null)).Wait(5000));
         }
 
         [Fact]

@@ -60,6 +60,9 @@ namespace Tests.Sv2Updater
                 Assert.Null(bench.Row("TX0001"));
                 Assert.DoesNotContain(bench.Windows(), w => w.Name == "Close");
                 Assert.DoesNotContain("INFO", bench.Output ?? string.Empty);
+
+                bench.StartUpdater("/g");
+                Assert.True(bench.UpdaterExited(30), "the automatic run ends with nothing to update");
             }
         }
     }

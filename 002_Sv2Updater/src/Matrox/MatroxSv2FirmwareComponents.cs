@@ -561,6 +561,7 @@ namespace Matrox
                     if( !string.IsNullOrWhiteSpace( component.UpdateFileName ) )
                     {
                         requiredFilesToUpdate.Add( component.UpdateFileName );
+                        totalFileSize += component.Size;
                         AddChildComponentFiles( requiredFilesToUpdate, component, sourceFolder, ref totalFileSize );
                     }
                 }
@@ -592,7 +593,7 @@ namespace Matrox
                     {
                     }
 
-                    if( filteredFileNames == null ) // not found, try the folder where the exe is being ran from
+                    if( filteredFileNames == null || filteredFileNames.Length == 0 ) // not found, try the folder where the exe is being ran from
                     {
                         try
                         {
@@ -689,48 +690,59 @@ namespace Matrox
             {
                 bool skipValidation = false;
                 validatedSupportFileCacheListLocker.EnterUpgradeableReadLock( );
-                foreach( SupportFile validatedFile in validatedSupportFileCacheList )
+                try
                 {
-                    if( validatedFile.Name == supportFile.Name )
+                    foreach( SupportFile validatedFile in validatedSupportFileCacheList )
                     {
-                        skipValidation = true;
-                        break;
-                    }
-                }
-
-                if( !skipValidation )
-                {
-                    if( File.Exists( sourceFolder + supportFile.Name ) )
-                    {
-                        supportFile.FileLock = new FileStream( sourceFolder + supportFile.Name, FileMode.Open, FileAccess.Read );
-
-                        long tempSize = 0;
-                        string tempHash = null;
-                        bool useSha256 = !string.IsNullOrWhiteSpace( supportFile.SHA256 );
-                        GetFileInfo( sourceFolder + supportFile.Name, useSha256, out tempSize, out tempHash );
-
-                        if( supportFile.Size == tempSize )
+                        if( validatedFile.Name == supportFile.Name )
                         {
-                            bool hashMatch = false;
-                            if( useSha256 )
+                            skipValidation = true;
+                            break;
+                        }
+                    }
+
+                    if( !skipValidation )
+                    {
+                        if( File.Exists( sourceFolder + supportFile.Name ) )
+                        {
+                            supportFile.FileLock = new FileStream( sourceFolder + supportFile.Name, FileMode.Open, FileAccess.Read );
+
+                            long tempSize = 0;
+                            string tempHash = null;
+                            bool useSha256 = !string.IsNullOrWhiteSpace( supportFile.SHA256 );
+                            GetFileInfo( sourceFolder + supportFile.Name, useSha256, out tempSize, out tempHash );
+
+                            if( supportFile.Size == tempSize )
                             {
-                                hashMatch = supportFile.SHA256.ToLower() == tempHash.ToLower();
-                            }
-                            else
-                            {
-                                hashMatch = supportFile.MD5.ToLower() == tempHash.ToLower();
-                            }
-                            if( hashMatch )
-                            {
-                                validatedSupportFileCacheListLocker.EnterWriteLock( );
-                                validatedSupportFileCacheList.Add( supportFile );
-                                validatedSupportFileCacheListLocker.ExitWriteLock( );
+                                bool hashMatch = false;
+                                if( useSha256 )
+                                {
+                                    hashMatch = supportFile.SHA256.ToLower() == tempHash.ToLower();
+                                }
+                                else
+                                {
+                                    hashMatch = supportFile.MD5.ToLower() == tempHash.ToLower();
+                                }
+                                if( hashMatch )
+                                {
+                                    validatedSupportFileCacheListLocker.EnterWriteLock( );
+                                    validatedSupportFileCacheList.Add( supportFile );
+                                    validatedSupportFileCacheListLocker.ExitWriteLock( );
+                                }
+                                else
+                                {
+                                    if( updateDelegate != null )
+                                    {
+                                        updateDelegate( -1, ( useSha256 ? "SHA256" : "MD5" ) + " sum does not match for file: " + supportFile.Name + " Hash=" + tempHash );
+                                    }
+                                    valid = false;
+                                }
                             }
                             else
                             {
                                 if( updateDelegate != null )
                                 {
-                                    updateDelegate( -1, ( useSha256 ? "SHA256" : "MD5" ) + " sum does not match for file: " + supportFile.Name + " Hash=" + tempHash );
+                                    updateDelegate( -1, "Size does not match for file: " + supportFile.Name + " size=" + tempSize );
                                 }
                                 valid = false;
                             }
@@ -739,21 +751,16 @@ namespace Matrox
                         {
                             if( updateDelegate != null )
                             {
-                                updateDelegate( -1, "Size does not match for file: " + supportFile.Name + " size=" + tempSize );
+                                updateDelegate( -1, "Cannot find file: " + supportFile.Name );
                             }
                             valid = false;
                         }
                     }
-                    else
-                    {
-                        if( updateDelegate != null )
-                        {
-                            updateDelegate( -1, "Cannot find file: " + supportFile.Name );
-                        }
-                        valid = false;
-                    }
                 }
-                validatedSupportFileCacheListLocker.ExitUpgradeableReadLock( );
+                finally
+                {
+                    validatedSupportFileCacheListLocker.ExitUpgradeableReadLock( );
+                }
                 if( !valid )
                 {
                     break;
@@ -769,73 +776,79 @@ namespace Matrox
                     {
                         bool skipValidation = false;
                         validatedComponentCacheListLocker.EnterUpgradeableReadLock( );
-                        foreach( FirmwareComponent validatedComponent in validatedComponentCacheList )
+                        try
                         {
-                            if( validatedComponent.UpdateFileName == component.UpdateFileName )
+                            foreach( FirmwareComponent validatedComponent in validatedComponentCacheList )
                             {
-                                skipValidation = true;
-                                break;
-                            }
-                        }
-                        if( !skipValidation )
-                        {
-                            if( File.Exists( sourceFolder + component.UpdateFileName ) )
-                            {
-                                if( !string.IsNullOrWhiteSpace( component.UpdateFileMD5 ) )
+                                if( validatedComponent.UpdateFileName == component.UpdateFileName )
                                 {
-                                    component.FileLock = new FileStream( sourceFolder + component.UpdateFileName, FileMode.Open, FileAccess.Read );
-
-                                    long tempSize = 0;
-                                    string tempHash = null;
-                                    bool useSha256 = !string.IsNullOrWhiteSpace( component.UpdateFileSha256 );
-                                    GetFileInfo( sourceFolder + component.UpdateFileName, useSha256, out tempSize, out tempHash );
-
-                                    if( component.Size == tempSize )
+                                    skipValidation = true;
+                                    break;
+                                }
+                            }
+                            if( !skipValidation )
+                            {
+                                if( File.Exists( sourceFolder + component.UpdateFileName ) )
+                                {
+                                    if( !string.IsNullOrWhiteSpace( component.UpdateFileMD5 ) || !string.IsNullOrWhiteSpace( component.UpdateFileSha256 ) )
                                     {
-                                        bool hashMatch = false;
-                                        if( useSha256 )
+                                        component.FileLock = new FileStream( sourceFolder + component.UpdateFileName, FileMode.Open, FileAccess.Read );
+
+                                        long tempSize = 0;
+                                        string tempHash = null;
+                                        bool useSha256 = !string.IsNullOrWhiteSpace( component.UpdateFileSha256 );
+                                        GetFileInfo( sourceFolder + component.UpdateFileName, useSha256, out tempSize, out tempHash );
+
+                                        if( component.Size == tempSize )
                                         {
-                                            hashMatch = component.UpdateFileSha256.ToLower() == tempHash.ToLower();
-                                        }
-                                        else
-                                        {
-                                            hashMatch = component.UpdateFileMD5.ToLower() == tempHash.ToLower();
-                                        }
-                                        if( hashMatch )
-                                        {
-                                            validatedComponentCacheListLocker.EnterWriteLock( );
-                                            validatedComponentCacheList.Add( component );
-                                            validatedComponentCacheListLocker.ExitWriteLock( );
+                                            bool hashMatch = false;
+                                            if( useSha256 )
+                                            {
+                                                hashMatch = component.UpdateFileSha256.ToLower() == tempHash.ToLower();
+                                            }
+                                            else
+                                            {
+                                                hashMatch = component.UpdateFileMD5.ToLower() == tempHash.ToLower();
+                                            }
+                                            if( hashMatch )
+                                            {
+                                                validatedComponentCacheListLocker.EnterWriteLock( );
+                                                validatedComponentCacheList.Add( component );
+                                                validatedComponentCacheListLocker.ExitWriteLock( );
+                                            }
+                                            else
+                                            {
+                                                if( updateDelegate != null )
+                                                {
+                                                    updateDelegate( -1, ( useSha256 ? "SHA256" : "MD5" ) + " sum does not match for file: " + component.UpdateFileName + " Hash=" + tempHash );
+                                                }
+                                                valid = false;
+                                            }
                                         }
                                         else
                                         {
                                             if( updateDelegate != null )
                                             {
-                                                updateDelegate( -1, ( useSha256 ? "SHA256" : "MD5" ) + " sum does not match for file: " + component.UpdateFileName + " Hash=" + tempHash );
+                                                updateDelegate( -1, "Size does not match for file: " + component.UpdateFileName + " size=" + tempSize );
                                             }
                                             valid = false;
                                         }
                                     }
-                                    else
-                                    {
-                                        if( updateDelegate != null )
-                                        {
-                                            updateDelegate( -1, "Size does not match for file: " + component.UpdateFileName + " size=" + tempSize );
-                                        }
-                                        valid = false;
-                                    }
                                 }
-                            }
-                            else
-                            {
-                                if( updateDelegate != null )
+                                else
                                 {
-                                    updateDelegate( -1, "Cannot find file: " + component.UpdateFileName );
+                                    if( updateDelegate != null )
+                                    {
+                                        updateDelegate( -1, "Cannot find file: " + component.UpdateFileName );
+                                    }
+                                    valid = false;
                                 }
-                                valid = false;
                             }
                         }
-                        validatedComponentCacheListLocker.ExitUpgradeableReadLock( );
+                        finally
+                        {
+                            validatedComponentCacheListLocker.ExitUpgradeableReadLock( );
+                        }
                         if( !valid )
                         {
                             break;
@@ -965,7 +978,7 @@ namespace Matrox
                                     }
                                 }
 
-                                if( !string.IsNullOrWhiteSpace( supportFile.Name ) && !string.IsNullOrWhiteSpace( supportFile.MD5 ) )
+                                if( !string.IsNullOrWhiteSpace( supportFile.Name ) && ( !string.IsNullOrWhiteSpace( supportFile.MD5 ) || !string.IsNullOrWhiteSpace( supportFile.SHA256 ) ) )
                                 {
                                     updatePackageContents.SupportFileList.Add( supportFile );
                                 }
@@ -1428,6 +1441,11 @@ namespace Matrox
                                     }
                                 }
                             }
+                        }
+                        else
+                        {
+                            // A discarded package releases its file.
+                            updatePackageContents.FileLock.Dispose( );
                         }
 
                         updatePackageContents.CompleteFirmwareComponentList = new List<FirmwareComponent>( );

@@ -171,7 +171,9 @@ namespace Sv2Updater
                 waitingForDeviceLocatorThreads = detectionThreadCount > 0;
                 detectionThreadCountLocker.ExitReadLock();
             }
-            while (!buttonUpdate.Enabled)
+            // With no verified package or no device, nothing enables Update; the click below then
+            // ends the run as Close does.
+            while (!buttonUpdate.Enabled && fileContentsList.Count > 0 && DeviceDiscovery.numberOfDevicesFound > 0)
             {
                 Thread.Sleep(200);
             }
@@ -675,9 +677,9 @@ namespace Sv2Updater
                         {
                             string fileName = filePath.Substring(filePath.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                             fileNames += fileName + "\n";
-                            // File.Copy does not overwrite, so a name already present in
-                            // sourceFolder throws.
-                            File.Copy(filePath, sourceFolder + fileName);
+                            // An archive of the same name already in sourceFolder, such as one
+                            // from an earlier Get Logs, is replaced.
+                            File.Copy(filePath, sourceFolder + fileName, true);
                         }
                     }
                 }
