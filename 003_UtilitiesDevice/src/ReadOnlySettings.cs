@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Xml;
 
@@ -72,7 +73,7 @@ namespace Utilities.Device
         public static double Get(string name, double defaultValue)
         {
             double value;
-            if (!double.TryParse(Get(name, defaultValue.ToString(CultureInfo.InvariantCulture)), out value))
+            if (!double.TryParse(Get(name, defaultValue.ToString(CultureInfo.InvariantCulture)), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
             {
                 value = defaultValue;
             }
@@ -80,6 +81,8 @@ namespace Utilities.Device
             return value;
         }
 
+        // A second caller waits here until the first has read the whole file.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void Load()
         {
             if (alreadyLoaded)
@@ -104,7 +107,12 @@ namespace Utilities.Device
                     switch (reader.NodeType)
                     {
                         case XmlNodeType.Element:
-                            path.Add(reader.Name);
+                            // A self-closing element has no end element to take its name off.
+                            if (!reader.IsEmptyElement)
+                            {
+                                path.Add(reader.Name);
+                            }
+
                             break;
 
                         case XmlNodeType.Text:
@@ -143,7 +151,7 @@ namespace Utilities.Device
                 name.Append(element);
             }
 
-            settings.Add(name.ToString(), value);
+            settings[name.ToString()] = value;
         }
     }
 }

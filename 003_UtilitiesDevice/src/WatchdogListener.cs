@@ -55,7 +55,13 @@ namespace Utilities.Device
 
             this.RegisterSignal();
 
-            this.exitWaitHandle.Wait(cancelToken);
+            try
+            {
+                this.exitWaitHandle.Wait(cancelToken);
+            }
+            catch (OperationCanceledException)
+            {
+            }
 
             this.cancelNotifyTokenSource.Cancel();
         }
@@ -75,7 +81,13 @@ namespace Utilities.Device
 
             Thread runThread = new Thread(() =>
             {
-                this.exitWaitHandle.Wait(cancelToken);
+                try
+                {
+                    this.exitWaitHandle.Wait(cancelToken);
+                }
+                catch (OperationCanceledException)
+                {
+                }
 
                 this.cancelNotifyTokenSource.Cancel();
             })
@@ -104,6 +116,7 @@ namespace Utilities.Device
             {
                 this.exitWaitHandle?.Dispose();
                 this.exitWaitHandle = null;
+                this.cancelNotifyTokenSource.Cancel();
             }
 
             this.disposed = true;
@@ -122,6 +135,8 @@ namespace Utilities.Device
             })
             {
                 Name = "WDogLst/Waiter",
+                // With no signal it waits for ever, so it must not keep the process alive.
+                IsBackground = true,
             };
             handleThread.Start();
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -12,6 +13,7 @@ using System.Threading.Tasks;
 using Mono.Unix;
 using Mono.Unix.Native;
 using Utilities.Device;
+using Utilities.Internal.Shared;
 using Xunit;
 
 namespace Tests.UtilitiesDevice
@@ -48,10 +50,19 @@ namespace Tests.UtilitiesDevice
         public void ReadOnlySettingsReadsTypedValuesWithDefaults()
         {
             Directory.CreateDirectory("/rw/config");
-            File.WriteAllText("/rw/config/settings.xml", "<settings><video><fps>30</fps><scale>1.5</scale><on>true</on></video><name>unit</name><big>9000000000</big><bad>x</bad></settings>");
+            File.WriteAllText("/rw/config/settings.xml", "<settings><twice>1</twice><twice>2</twice><video><fps>30</fps><off/><scale>1.5</scale><on>true</on></video><name>unit</name><big>9000000000</big><bad>x</bad></settings>");
 
             Assert.Equal(30, ReadOnlySettings.Get("settings/video/fps", 0));
-            Assert.Equal(1.5, ReadOnlySettings.Get("settings/video/scale", 0.0));
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(1.5, ReadOnlySettings.Get("settings/video/scale", 0.0));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             Assert.True(ReadOnlySettings.Get("settings/video/on", false));
             Assert.Equal("unit", ReadOnlySettings.Get("settings/name"));
             Assert.Equal(9000000000L, ReadOnlySettings.Get("settings/big", 0L));
@@ -138,7 +149,40 @@ namespace Tests.UtilitiesDevice
                     Syscall.kill(Syscall.getpid(), Signum.SIGTERM);
                     Assert.True(run.Wait(5000));
                 }
+
+                // Stopped through its token, or disposed, a listener stops notifying.
+                foreach (Action<WatchdogListener> stop in new Action<WatchdogListener>[]
+                {
+                    listener => listener.Run(new CancellationTokenSource(200).Token),
+                    listener => { listener.RunAsThread(new CancellationTokenSource(200).Token); Thread.Sleep(400); },
+                    listener => listener.Dispose(),
+                })
+                {
+                    using (WatchdogListener listener = new WatchdogListener(() => true))
+                    {
+                        stop(listener);
+                        Thread.Sleep(300);
+                        while (notifySocket.Available > 0)
+                        {
+                            notifySocket.Receive(new byte[64]);
+                        }
+
+                        notifySocket.ReceiveTimeout = 500;
+                        Assert.Throws<SocketException>(() => notifySocket.Receive(new byte[64]));
+                    }
+                }
             }
+        }
+
+        [Fact]
+        public void DnsLookupTakesNumberedPoolsAddressesAndLongDomains()
+        {
+            string[] addresses;
+            Assert.True(DnsHostLookupHelper.TryGetHostAddresses("127.0.0.1", out addresses));
+            Assert.Equal(new[] { "127.0.0.1" }, addresses);
+            Assert.True(DnsHostLookupHelper.IsHostValid("0.pool.ntp.org"));
+            Assert.True(DnsHostLookupHelper.IsHostValid("time.example.technology"));
+            Assert.False(DnsHostLookupHelper.IsHostValid("localhost"));
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace Utilities.Internal.Shared
         /// A regex instance used to validate host strings.
         /// </summary>
         static Regex regex = new Regex(
-            @"^([a-zA-Z0-9][-_a-zA-Z0-9]*[a-zA-Z0-9]\.)+([a-zA-Z0-9]{2,5})$", RegexOptions.Compiled);
+            @"^([a-zA-Z0-9]([-_a-zA-Z0-9]*[a-zA-Z0-9])?\.)+([a-zA-Z0-9]{1,63})$", RegexOptions.Compiled);
 
         /// <summary>
         /// Checks if the given host is a valid one.
@@ -30,9 +30,9 @@ namespace Utilities.Internal.Shared
         /// <returns>True if the host is valid.</returns>
         public static bool IsHostValid(string host)
         {
-            // Needs at least one dot-ended label of two or more characters and a final 2 to 5
-            // alphanumeric part. So "localhost" and "a.com" are rejected, while "ab.com" passes. A
-            // null host makes IsMatch throw.
+            // Needs at least one dot-ended label and a final alphanumeric part of up to 63
+            // characters. So "localhost" is rejected, while "0.pool.ntp.org", "192.168.1.1" and
+            // "time.example.technology" pass. A null host makes IsMatch throw.
             return regex.IsMatch(host);
         }
 
