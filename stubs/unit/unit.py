@@ -18,6 +18,7 @@ Prints "ready" when listening, then reads commands on standard input, one a line
   away ADDRESS           stop answering anything (sockets closed)
   back ADDRESS           answer again
   rename ADDRESS NAME    change the friendly name (its settings mark grows)
+  nointerfaces ADDRESS   leave the interface list out of its common information (that mark grows)
 """
 import argparse, base64, json, os, socket, ssl, subprocess, sys, tempfile, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -54,13 +55,16 @@ class Unit:
         self.marks = dict((m, 1) for m in MARKS)
         self.marks['UserAccountMark'] = 1
         self.busy = False
+        self.interfaces = True
         self.changed = threading.Condition()
         self.udp = self.https = None
 
     def context(self):
+        common = {'DeviceType': self.device_type}
+        if self.interfaces:
+            common['EthernetInterfaces'] = [{'InUse': True, 'PhysicalAddress': self.mac}]
         return {'General': dict(self.marks),
-                'CommonInformation': {'DeviceType': self.device_type,
-                                      'EthernetInterfaces': [{'InUse': True, 'PhysicalAddress': self.mac}]},
+                'CommonInformation': common,
                 'CommonSettings': {'FriendlyName': self.name},
                 'Statistics': []}
 
@@ -68,6 +72,12 @@ class Unit:
         with self.changed:
             self.name = name
             self.marks['CommonSettingsMark'] += 1
+            self.changed.notify_all()
+
+    def drop_interfaces(self):
+        with self.changed:
+            self.interfaces = False
+            self.marks['CommonInfoMark'] += 1
             self.changed.notify_all()
 
     def start(self):
@@ -209,6 +219,8 @@ def main():
             unit.start()
         elif words[0] == 'rename':
             unit.rename(' '.join(words[2:]))
+        elif words[0] == 'nointerfaces':
+            unit.drop_interfaces()
         print('done', flush=True)
 
 

@@ -42,7 +42,7 @@ namespace Tests.KVMClient
         [Fact]
         public async Task BackgroundDiscoveryAddsAndFillsAUnit()
         {
-            using (new UnitStandIn(true, UnitStandIn.Unit(2, "tx")))
+            using (UnitStandIn units = new UnitStandIn(true, UnitStandIn.Unit(2, "tx")))
             {
                 await this.access.StartMonitoringAsync(None);
 
@@ -56,6 +56,10 @@ namespace Tests.KVMClient
                 Assert.Equal("020000000002", unit.PhysicalAddress);
                 Assert.Equal(DeviceType.Transmitter, unit.DeviceType);
                 Assert.Equal(UnitURN.Extio3Tx, unit.Urn);
+
+                units.Command("nointerfaces 127.0.0.2");
+                units.Command("rename 127.0.0.2 Renamed");
+                Assert.Equal("020000000002", this.reports.WaitFor(UnitSnapshotProgressType.UnitChanged, u => u.LastKnownFriendlyName == "Renamed").PhysicalAddress);
             }
         }
 
