@@ -162,7 +162,7 @@ namespace Tests.UtilitiesDevice
                     {
                         stop(listener);
                         Thread.Sleep(300);
-                        while (notifySocket.Available > 0)
+                        for (int i = 0; i < 20 && notifySocket.Poll(200000, SelectMode.SelectRead); i++)
                         {
                             notifySocket.Receive(new byte[64]);
                         }
