@@ -10,7 +10,6 @@ namespace KVMClient
 	/// </summary>
 	public class IPV4AddressRange : IEnumerable<Uri>
 	{
-		string asString;
 		IPV4Address firstAddress;
 		IPV4Address lastAddress;
 
@@ -40,10 +39,6 @@ namespace KVMClient
 			this.HostMask = hostMask;
 			// Depends on HostMask being set on the previous line.
 			UsableAddressCount = ComputeTotalUsableAddresses();
-
-			// The number after the slash is the network prefix length. For example, a host mask
-			// covering 8 bits gives "/24".
-			asString = FirstAddress.ToString() + '-' + LastAddress.ToString() + '/' + (32 - IPV4Address.GetHostMaskBitCount(hostMask));
 		}
 
 		/// <summary>
@@ -122,7 +117,6 @@ namespace KVMClient
 					this.firstAddress = new IPV4Address(value.IntegerValue);
 
 					UsableAddressCount = ComputeTotalUsableAddresses();
-					asString = FirstAddress.ToString() + '-' + LastAddress.ToString() + '/' + (32 - IPV4Address.GetHostMaskBitCount(HostMask));
 				}
 			}
 		}
@@ -152,7 +146,6 @@ namespace KVMClient
 					this.lastAddress = new IPV4Address(value.IntegerValue);
 
 					UsableAddressCount = ComputeTotalUsableAddresses();
-					asString = FirstAddress.ToString() + '-' + LastAddress.ToString() + '/' + (32 - IPV4Address.GetHostMaskBitCount(HostMask));
 				}
 			}
 		}
@@ -342,7 +335,9 @@ namespace KVMClient
 
 		public override string ToString()
 		{
-			return asString;
+			// The number after the slash is the network prefix length. For example, a host mask
+			// covering 8 bits gives "/24".
+			return FirstAddress.ToString() + '-' + LastAddress.ToString() + '/' + (32 - IPV4Address.GetHostMaskBitCount(HostMask));
 		}
 	}
 }

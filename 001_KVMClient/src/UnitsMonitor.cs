@@ -821,7 +821,7 @@ namespace KVMClient
 				var taskList = new List<Task>();
 				// At most ProcessorCount role requests are started at first; each completion below
 				// starts the next, so no more than that run at once.
-				for (var index = 0; index < maximumUnitsAtOnce && unitToContact.Count > 0; ++index)
+				for (var index = 0; index < maximumUnitsAtOnce; ++index)
 				{
 					if (unitToContact.Count == 0)
 					{

@@ -55,15 +55,7 @@ namespace Utilities.Device
 
             this.RegisterSignal();
 
-            try
-            {
-                this.exitWaitHandle.Wait(cancelToken);
-            }
-            catch (OperationCanceledException)
-            {
-            }
-
-            this.cancelNotifyTokenSource.Cancel();
+            this.WaitThenStopNotifying(cancelToken);
         }
 
         /// <summary>
@@ -79,18 +71,7 @@ namespace Utilities.Device
 
             this.RegisterSignal();
 
-            Thread runThread = new Thread(() =>
-            {
-                try
-                {
-                    this.exitWaitHandle.Wait(cancelToken);
-                }
-                catch (OperationCanceledException)
-                {
-                }
-
-                this.cancelNotifyTokenSource.Cancel();
-            })
+            Thread runThread = new Thread(() => this.WaitThenStopNotifying(cancelToken))
             {
                 Name = "WDogLst/RunThrd",
             };
@@ -120,6 +101,22 @@ namespace Utilities.Device
             }
 
             this.disposed = true;
+        }
+
+        /// <summary>
+        /// Waits for the exit signal or the token, whichever comes first, then stops the notify thread.
+        /// </summary>
+        private void WaitThenStopNotifying(CancellationToken cancelToken)
+        {
+            try
+            {
+                this.exitWaitHandle.Wait(cancelToken);
+            }
+            catch (OperationCanceledException)
+            {
+            }
+
+            this.cancelNotifyTokenSource.Cancel();
         }
 
         private void RegisterSignal()
