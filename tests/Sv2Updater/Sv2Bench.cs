@@ -38,7 +38,7 @@ namespace Tests.Sv2Updater
         public Sv2Bench(params string[] devices)
         {
             AppFolder = Directory.CreateDirectory(Path.Combine(Root, "app")).FullName;
-            foreach (string file in Directory.GetFiles(Path.Combine(Repository, "002_Sv2Updater/bin/Debug/net48")))
+            foreach (string file in Directory.GetFiles(Path.Combine(Repository, "Sv2Updater/bin/Debug/net48")))
             {
                 File.Copy(file, Path.Combine(AppFolder, Path.GetFileName(file)));
             }
