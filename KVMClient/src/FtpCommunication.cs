@@ -194,7 +194,7 @@ namespace KVMClient
                                         // Progress is reported as a percentage from 0 to 100 of
                                         // the whole file, not of the current block. An empty file
                                         // sends no blocks and reports nothing.
-                                        progress?.Report((((double)sentSoFar / (double)remainingFileSize) * 100));
+                                        progress?.Report((double)sentSoFar / remainingFileSize * 100);
                                     }
                                     catch (Exception e)
                                     {

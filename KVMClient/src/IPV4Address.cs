@@ -290,10 +290,7 @@ namespace KVMClient
         /// <returns>True if less than.</returns>
         public static bool operator <(IPV4Address value1, IPV4Address value2)
         {
-            uint? tempInt1 = (uint?)value1?.address;
-            uint? tempInt2 = (uint?)value2?.address;
-
-            return ((tempInt1.GetValueOrDefault() < tempInt2.GetValueOrDefault()) && (tempInt1.HasValue && tempInt2.HasValue));
+            return (uint?)value1?.address < (uint?)value2?.address;
         }
 
         /// <summary>
@@ -304,10 +301,7 @@ namespace KVMClient
         /// <returns>True if less than or equal.</returns>
         public static bool operator <=(IPV4Address value1, IPV4Address value2)
         {
-            uint? tempInt1 = (uint?)value1?.address;
-            uint? tempInt2 = (uint?)value2?.address;
-
-            return ((tempInt1.GetValueOrDefault() <= tempInt2.GetValueOrDefault()) && (tempInt1.HasValue && tempInt2.HasValue));
+            return (uint?)value1?.address <= (uint?)value2?.address;
         }
 
         /// <summary>
@@ -318,10 +312,7 @@ namespace KVMClient
         /// <returns>True if greater than address.</returns>
         public static bool operator >(IPV4Address value1, IPV4Address value2)
         {
-            uint? tempInt1 = (uint?)value1?.address;
-            uint? tempInt2 = (uint?)value2?.address;
-
-            return ((tempInt1.GetValueOrDefault() > tempInt2.GetValueOrDefault()) && (tempInt1.HasValue && tempInt2.HasValue));
+            return (uint?)value1?.address > (uint?)value2?.address;
         }
 
         /// <summary>
@@ -332,10 +323,7 @@ namespace KVMClient
         /// <returns>True if greater than address.</returns>
         public static bool operator >=(IPV4Address value1, IPV4Address value2)
         {
-            uint? tempInt1 = (uint?)value1?.address;
-            uint? tempInt2 = (uint?)value2?.address;
-
-            return ((tempInt1.GetValueOrDefault() >= tempInt2.GetValueOrDefault()) && (tempInt1.HasValue && tempInt2.HasValue));
+            return (uint?)value1?.address >= (uint?)value2?.address;
         }
 
         #endregion

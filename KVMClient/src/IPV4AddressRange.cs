@@ -170,10 +170,10 @@ namespace KVMClient
 				string[] split = s.Split(new char[] { '-', '/' });
 				if (split.Length == 3)
 				{
-					int loc0 = s.IndexOf('-');
-					int loc1 = s.IndexOf('/');
+					int dashIndex = s.IndexOf('-');
+					int slashIndex = s.IndexOf('/');
 
-					if (loc0 != -1 && loc1 != -1 && loc0 < loc1)
+					if (dashIndex != -1 && slashIndex != -1 && dashIndex < slashIndex)
 					{
 						IPV4Address firstAddress;
 						IPV4Address lastAddress;

@@ -507,7 +507,7 @@ namespace KVMClient
 						Log.Debug(Log.GetCallSite("TryAddUnitAsync") + Log.Separator + "[Monitoring]" + Log.Separator + unitPresenceEntry.Uuid + Log.Separator + "Initial contact with unknown unit at " + uri.Host + " succeeded", "TryAddUnitAsync");
 						// Any URN other than transmitter or receiver is kept with NoDevice.
 						var deviceType = unitTypeUrn == UnitURN.Extio3Tx ? DeviceType.Transmitter : unitTypeUrn == UnitURN.Extio3Rx ? DeviceType.Receiver : DeviceType.NoDevice;
-						var unused = await this.AddThisUnitAsync(unitTypeUrn, unitPresenceEntry.Uuid, true, uri, string.Empty, deviceType, string.Empty, cancelToken).ConfigureAwait(false);
+						await this.AddThisUnitAsync(unitTypeUrn, unitPresenceEntry.Uuid, true, uri, string.Empty, deviceType, string.Empty, cancelToken).ConfigureAwait(false);
 					}
 					else
 					{
@@ -1140,7 +1140,7 @@ namespace KVMClient
 			var unitAddedOrUpdated = false;
 			var oldUriIsValid = false;
 			Uri oldUri = null;
-			EditableUnitSnapshot newSnapshot2 = null;
+			EditableUnitSnapshot addedSnapshot = null;
 			lock (this.snapshotsByUuidSyncLock)
 			{
 				if (this.snapshotsByUuid.TryGetValue(uuid, out var existingSnapshot))
@@ -1171,7 +1171,7 @@ namespace KVMClient
 					//
 					var newSnapshot = new EditableUnitSnapshot(urn, uuid, isPresent, webServiceUri, UnitResponsiveness.Unknown, null, deviceType, null, null, physicalAddress, lastKnowFriendlyName);
 					this.snapshotsByUuid.Add(uuid, newSnapshot);
-					newSnapshot2 = newSnapshot;
+					addedSnapshot = newSnapshot;
 					unitAddedOrUpdated = true;
 				}
 			}
@@ -1191,10 +1191,10 @@ namespace KVMClient
 
 			// Recording and the UnitAdded report happen only for a newly created snapshot, not for
 			// a repointed one.
-			if (newSnapshot2 != null)
+			if (addedSnapshot != null)
 			{
 				await this.RecordDiscoveryIfActive(urn, uuid, isPresent, webServiceUri).ConfigureAwait(false);
-				await this.ReportProgressAsync(newSnapshot2, UnitSnapshotProgressType.UnitAdded).ConfigureAwait(false);
+				await this.ReportProgressAsync(addedSnapshot, UnitSnapshotProgressType.UnitAdded).ConfigureAwait(false);
 			}
 
 			return unitAddedOrUpdated;

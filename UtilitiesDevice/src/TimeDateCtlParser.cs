@@ -24,29 +24,29 @@ namespace Utilities.Device
             string[] statusLines = outputContent.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string line in statusLines)
             {
-                string[] sL = line.Split(':');
-                if (sL.Length == 2)
+                string[] lineParts = line.Split(':');
+                if (lineParts.Length == 2)
                 {
-                    switch (sL[0].Trim().ToUpperInvariant())
+                    switch (lineParts[0].Trim().ToUpperInvariant())
                     {
                         case "TIME ZONE":
-                            int pos = sL[1].IndexOf('(');
+                            int pos = lineParts[1].IndexOf('(');
                             if (pos > 0)
                             {
-                                this.TimeZoneName = sL[1].Substring(0, pos).Trim();
+                                this.TimeZoneName = lineParts[1].Substring(0, pos).Trim();
                             }
                             else
                             {
-                                this.TimeZoneName = sL[1].Trim();
+                                this.TimeZoneName = lineParts[1].Trim();
                             }
 
                             break;
                         case "NTP ENABLED":
                         case "NETWORK TIME ON":
-                            this.IsNTPEnabled = sL[1].Trim().ToUpperInvariant() == "YES";
+                            this.IsNTPEnabled = lineParts[1].Trim().ToUpperInvariant() == "YES";
                             break;
                         case "NTP SYNCHRONIZED":
-                            this.IsNTPSynchronized = sL[1].Trim().ToUpperInvariant() == "YES";
+                            this.IsNTPSynchronized = lineParts[1].Trim().ToUpperInvariant() == "YES";
                             break;
                         default:
                             break;

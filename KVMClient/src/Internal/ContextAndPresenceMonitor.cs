@@ -177,14 +177,14 @@ namespace KVMClient.Internal
                     {
                         Task unawaitedTaskToAdd = null;
 
-                        var progressThingy = await _progressQueue
+                        var progressInfo = await _progressQueue
                             .DequeueAsync();
 
                         // The more derived casts are checked first below. Otherwise a presence or
                         // context item would be sent to the detection handler.
-                        var detectionProgressInfo = progressThingy as DetectionProgressInfo;
-                        var presenceProgressInfo = progressThingy as PresenceProgressInfo;
-                        var contextProgressInfo = progressThingy as ContextProgressInfo;
+                        var detectionProgressInfo = progressInfo as DetectionProgressInfo;
+                        var presenceProgressInfo = progressInfo as PresenceProgressInfo;
+                        var contextProgressInfo = progressInfo as ContextProgressInfo;
 
                         if (presenceProgressInfo != null)
                         {

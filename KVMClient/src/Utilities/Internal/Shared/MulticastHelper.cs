@@ -49,7 +49,7 @@ namespace Utilities.Internal.Shared
 
             // The forth byte defines the which range the IP address lies within.
             // It's number must lie between 224 - 239.
-            addressBytes[3] = (byte)239;
+            addressBytes[3] = 239;
             return true;
         }
     }

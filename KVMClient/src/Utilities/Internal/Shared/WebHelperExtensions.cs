@@ -7,8 +7,7 @@ namespace Utilities.Internal.Shared
         public static Uri WithScheme(this Uri uri, string scheme)
         {
             var builder = new UriBuilder(uri) { Scheme = scheme };
-            Uri newUri = new Uri(builder.Uri.GetComponents(UriComponents.Scheme | UriComponents.Host, UriFormat.Unescaped));
-            return newUri;
+            return new Uri(builder.Uri.GetComponents(UriComponents.Scheme | UriComponents.Host, UriFormat.Unescaped));
         }
     }
 }

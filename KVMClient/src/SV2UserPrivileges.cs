@@ -34,7 +34,7 @@ namespace KVMClient {
       if(ReferenceEquals(this, other)) return true;
       // Exact type match keeps the comparison symmetric with base-class instances.
       if(GetType() != other.GetType()) return false;
-      return base.Equals((UserPrivileges) other) && IsDefaultAdmin == other.IsDefaultAdmin;
+      return base.Equals(other) && IsDefaultAdmin == other.IsDefaultAdmin;
     }
     /// <summary>
     /// Rotates the base hash left by two bits before adding the flag, so the flag's position
