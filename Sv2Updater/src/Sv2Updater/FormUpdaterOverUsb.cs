@@ -473,7 +473,6 @@ namespace Sv2Updater
                     progressTracker.UpdateItem(selectedDevice.Device.SerialNumber, 5);
                     selectedDevice.Device.MountStorageDevice();
                 }
-                DriveInfo[] solvedList = DriveInfo.GetDrives();
                 List<Thread> threadList = new List<Thread>();
                 foreach (DeviceProgressIndicatorControl control in selectedDevices)
                 {
@@ -622,13 +621,13 @@ namespace Sv2Updater
             }
             Thread.Sleep(10000);
             
-            bool beenThereDonethat = false;
+            bool haveSeenRequiredState = false;
             bool okToProgress = false;
             // Same boot-path wait as in the update. A failed command or a path not starting
             // "/dev/" repeats the pass; a different /dev/ path stops log collection.
-            while (!beenThereDonethat)
+            while (!haveSeenRequiredState)
             {
-                beenThereDonethat = true;
+                haveSeenRequiredState = true;
                 okToProgress = true;
                 foreach (DeviceProgressIndicatorControl control in deviceList)
                 {
@@ -644,13 +643,13 @@ namespace Sv2Updater
                         }
                         else // e.g. None
                         {
-                            beenThereDonethat = false;
+                            haveSeenRequiredState = false;
                             break;
                         }
                     }
                     else
                     {
-                        beenThereDonethat = false;
+                        haveSeenRequiredState = false;
                         break;
                     }
                 }
@@ -665,7 +664,6 @@ namespace Sv2Updater
                 {
                     control.Device.MountDriveWithZipFiles();
                 }
-                DriveInfo[] solvedList = DriveInfo.GetDrives();
                 foreach (DeviceProgressIndicatorControl control in deviceList)
                 {
                     // Only the top level of the device's drive is searched.

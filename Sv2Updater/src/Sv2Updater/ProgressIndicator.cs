@@ -133,13 +133,13 @@ namespace Sv2Updater
         {
             this.progressBar.Value = value;
             this.progressBar.Refresh();           //bar does not repaint if caption changes.
-            this.progressBar.Update();;
+            this.progressBar.Update();
         }
 
         private void SetColor(Color newColor)
         {
             this.progressBar.ForeColor = newColor;
-            NativeMethods.SendMessage(progressBar.Handle, PBM_SETBARCOLOR, (IntPtr)0, (IntPtr)DotNetColorToProgressBarColor(newColor));
+            NativeMethods.SendMessage(progressBar.Handle, PBM_SETBARCOLOR, IntPtr.Zero, (IntPtr)DotNetColorToProgressBarColor(newColor));
         }
 
         private uint DotNetColorToProgressBarColor(Color color)
@@ -156,7 +156,7 @@ namespace Sv2Updater
 
         private void SetState(ProgressBarState state)
         {
-            NativeMethods.SendMessage(this.progressBar.Handle, PBM_SETSTATE, (IntPtr)state, (IntPtr)0);
+            NativeMethods.SendMessage(this.progressBar.Handle, PBM_SETSTATE, (IntPtr)state, IntPtr.Zero);
         }
 
     }  // class ProgressIndicator
